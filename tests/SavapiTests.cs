@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Xunit;
 
@@ -75,6 +76,61 @@ namespace Dalrotia.SavapiNET.Tests
             finally
             {
                 Savapi.Uninitialize();
+            }
+        }
+
+        [Fact]
+        public void LogMessagesReachSubscribersFromTheRegisteredLevelUp()
+        {
+            var messages = new List<LoggerEventArgs>();
+            EventHandler<LoggerEventArgs> handler = (sender, e) => messages.Add(e);
+            var file = TestSdk.WriteFile(TestSdk.Eicar);
+            TestSdk.Initialize();
+            Savapi.Uninitialize();
+            Savapi.OnLoggerMessage += handler;
+            try
+            {
+                TestSdk.Initialize();
+                using (var scanner = Savapi.CreateScanner())
+                    scanner.ScanFile(file);
+                Savapi.Uninitialize();
+                var detection = Assert.Single(messages);
+                Assert.Equal(LoggingLevel.Warning, detection.Level);
+                Assert.Contains("Eicar-Test-Signature", detection.Message);
+                Assert.Contains(file, detection.Message);
+
+                Savapi.LogLevel = LoggingLevel.Info;
+                TestSdk.Initialize();
+                Savapi.Uninitialize();
+                Assert.Contains(messages, e => e.Level == LoggingLevel.Info
+                    && e.Message.Contains(TestSdk.Folder) && e.Message.Contains("3 signatures"));
+            }
+            finally
+            {
+                Savapi.OnLoggerMessage -= handler;
+                Savapi.LogLevel = LoggingLevel.Warning;
+            }
+        }
+
+        [Fact]
+        public void ExtractMalwareNamesWritesTheLoadedNamesIntoTheNamedFile()
+        {
+            var directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+            TestSdk.Initialize();
+            try
+            {
+                Savapi.ExtractMalwareNames(directory.FullName);
+
+                var file = Assert.Single(directory.GetFiles());
+                Assert.Equal(file.FullName, Savapi.GetMalwareNamesFile());
+                Assert.Equal(new[] { "Eicar-Test-Signature", "Adware/BannerPop", "Joke/FakeWipe" },
+                    File.ReadAllLines(file.FullName));
+                Assert.Throws<SavapiException>(() => Savapi.ExtractMalwareNames(Path.Combine(directory.FullName, "none")));
+            }
+            finally
+            {
+                Savapi.Uninitialize();
+                directory.Delete(true);
             }
         }
     }
