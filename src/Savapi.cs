@@ -243,6 +243,7 @@ namespace Dalrotia.SavapiNET
         /// </summary>
         private static int OnAccessUninitCallback(IntPtr savapi_fd)
         {
+            OnAccessScannerUninitCallback.SafeInvoke(null, new OnAccessInstanceEventArgs(ref savapi_fd));
             // Looks the scanner up by native handle; if no entry matches, Find returns null and
             // this throws inside a native callback. The entry itself stays in the list.
             onAccessPtrScanners.Find(val => val.savapi_fd == savapi_fd).scanner.Dispose();
@@ -338,11 +339,13 @@ namespace Dalrotia.SavapiNET
                 // shutdown would hit a disposed mutex.
                 onAccessPtrScannersMutex.Dispose();
                 CheckResult(NativeMethods.SAVAPI_OA_uninitialize());
+                oaInitialized = false;
             }
 
             if (apcInitialized)
             {
                 CheckResult(NativeMethods.SAVAPI_APC_uninitialize());
+                apcInitialized = false;
             }
             
             // Core shutdown comes after the OA and cloud subsystems, mirroring Initialize.

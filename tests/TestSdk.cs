@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Xunit;
 
@@ -26,6 +27,28 @@ namespace Dalrotia.SavapiNET.Tests
         {
             Savapi.SavapiSdkBinPath = Folder;
             Savapi.Initialize(1);
+        }
+
+        /// <summary>
+        /// Runs action with LogLevel Info and returns the messages logged meanwhile. Subscribing
+        /// needs savapi.dll loaded, which an Initialize before does.
+        /// </summary>
+        public static List<string> LogOf(Action action)
+        {
+            var messages = new List<string>();
+            EventHandler<LoggerEventArgs> handler = (sender, e) => messages.Add(e.Message);
+            Savapi.OnLoggerMessage += handler;
+            Savapi.LogLevel = LoggingLevel.Info;
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Savapi.OnLoggerMessage -= handler;
+                Savapi.LogLevel = LoggingLevel.Warning;
+            }
+            return messages;
         }
 
         public static string WriteFile(string content)
