@@ -12,7 +12,7 @@ namespace Dalrotia.SavapiNET
     {
         private const string SavapiDll = "savapi.dll";
 
-        [DllImport("kernel32", CharSet = CharSet.Ansi, SetLastError = true)]
+        [DllImport("kernel32", SetLastError = true)]
         internal static extern IntPtr LoadLibrary(string fileName);
 
         [DllImport("kernel32", SetLastError = true)]

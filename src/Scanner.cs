@@ -49,6 +49,9 @@ namespace Dalrotia.SavapiNET
         /// </summary>
         public SavapiOptions Options { get; private set; }
 
+        /// <summary>
+        /// Called by Savapi.Initialize; Savapi.Uninitialize disposes them.
+        /// </summary>
         public static void CreateSyncStrctures()
         {
             globalMutex = new Mutex();
@@ -64,6 +67,9 @@ namespace Dalrotia.SavapiNET
             return savapiInstance;
         }
 
+        /// <summary>
+        /// Takes the scanner's lock, once Savapi.ReloadEngine no longer holds globalMutex.
+        /// </summary>
         public void Lock()
         {
             globalMutex.WaitOne();
@@ -100,6 +106,9 @@ namespace Dalrotia.SavapiNET
             return malwareName.ToString();
         }
 
+        /// <summary>
+        /// Stops following EngineReload and releases the instance that this scanner created.
+        /// </summary>
         public void Dispose()
         {
             EngineReload -= OnEngineReload;
