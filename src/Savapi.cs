@@ -148,9 +148,6 @@ namespace Dalrotia.SavapiNET
             // tracked so far.
             onAccess = new OnAccess();
             onAccessPtrScanners = new List<OnAccessPtrScanners>();
-            // Set before any native call, so IsInitialized reports true even if SAVAPI_initialize
-            // below throws.
-            globalInitProperties = globalInitProps;
 
             var myInitGlobalProps = new GlobalInitProperties
             {
@@ -196,6 +193,7 @@ namespace Dalrotia.SavapiNET
             // The core engine must be initialized before the cloud and on-access subsystems, and
             // Uninitialize tears them down in the reverse order.
             CheckResult(NativeMethods.SAVAPI_initialize(ref myInitGlobalProps));
+            globalInitProperties = globalInitProps;
             
             if (protectionCloud == ProtectionCloud.Enabled)
             {
@@ -244,9 +242,13 @@ namespace Dalrotia.SavapiNET
         private static int OnAccessUninitCallback(IntPtr savapi_fd)
         {
             OnAccessScannerUninitCallback.SafeInvoke(null, new OnAccessInstanceEventArgs(ref savapi_fd));
-            // Looks the scanner up by native handle; if no entry matches, Find returns null and
-            // this throws inside a native callback. The entry itself stays in the list.
-            onAccessPtrScanners.Find(val => val.savapi_fd == savapi_fd).scanner.Dispose();
+            // Looks the scanner up by native handle under the same mutex as the additions, and
+            // drops its entry; a handle that is not tracked (a later Initialize dropped it) is skipped.
+            onAccessPtrScannersMutex.WaitOne();
+            var onAccessPtrScanner = onAccessPtrScanners.Find(val => val.savapi_fd == savapi_fd);
+            onAccessPtrScanners.Remove(onAccessPtrScanner);
+            onAccessPtrScannersMutex.ReleaseMutex();
+            onAccessPtrScanner?.scanner.Dispose();
             return 0;
         }
 
@@ -335,10 +337,10 @@ namespace Dalrotia.SavapiNET
         {
             if (oaInitialized)
             {
-                // The mutex is disposed before OA shutdown; an init callback arriving during
-                // shutdown would hit a disposed mutex.
-                onAccessPtrScannersMutex.Dispose();
                 CheckResult(NativeMethods.SAVAPI_OA_uninitialize());
+                // Disposed after OA shutdown, whose uninit callbacks still take it; it is null
+                // when OnAccessCreateScanners never ran.
+                onAccessPtrScannersMutex?.Dispose();
                 oaInitialized = false;
             }
 
@@ -350,6 +352,7 @@ namespace Dalrotia.SavapiNET
             
             // Core shutdown comes after the OA and cloud subsystems, mirroring Initialize.
             CheckResult(NativeMethods.SAVAPI_uninitialize());
+            globalInitProperties = null;
            
             if (savapiModuleHandle != IntPtr.Zero)
             {

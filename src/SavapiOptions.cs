@@ -472,16 +472,14 @@ namespace Dalrotia.SavapiNET
          {
             scanner.Lock();
             result = NativeMethods.SAVAPI_set(scanner.GetSavapiInstance(), option, value);
+            // Only successful sets are recorded for replay, under the lock that Reload runs under.
+            Savapi.CheckResult(result);
+            SaveAsModifiedOption(option, value);
          }
          finally
          {
             scanner.Release();
          }
-
-         // The lock is released before checking the result, and only successful sets are recorded
-         // for replay.
-         Savapi.CheckResult(result);
-         SaveAsModifiedOption(option, value);
       }
 
       /// <summary>

@@ -15,6 +15,7 @@ namespace Dalrotia.SavapiNET.Tests
             Assert.Equal(1u, Savapi.GlobalInitProperties.ProductId);
             Assert.Equal(new Version(4, 2, 0, 17), Savapi.Version);
             Savapi.Uninitialize();
+            Assert.False(Savapi.IsInitialized);
 
             var exception = Assert.Throws<SavapiException>(() => Savapi.CreateScanner());
             Assert.Equal(Status.NotInitialized, exception.Code);

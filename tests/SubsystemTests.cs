@@ -51,6 +51,8 @@ namespace Dalrotia.SavapiNET.Tests
                 Savapi.SavapiSdkBinPath = TestSdk.Folder;
                 Savapi.Initialize(1, onAccessScan: OnAccessScan.Enabled);
                 Assert.Throws<SavapiException>(() => Savapi.OnAccessStartScan());
+                Savapi.Uninitialize();
+                Savapi.Initialize(1, onAccessScan: OnAccessScan.Enabled);
 
                 Savapi.OnAccessCreateScanners();
                 Assert.Equal(16, created.Select(scanner => scanner.GetSavapiInstance()).Distinct().Count());
@@ -65,6 +67,12 @@ namespace Dalrotia.SavapiNET.Tests
                 Savapi.OnAccessScannerInitCallback -= onInit;
                 Savapi.OnAccessScannerUninitCallback -= onUninit;
             }
+
+            // Releasing the instances that a later Initialize no longer tracks must not throw.
+            Savapi.Initialize(1, onAccessScan: OnAccessScan.Enabled);
+            Savapi.OnAccessCreateScanners();
+            Savapi.Initialize(1);
+            Savapi.Uninitialize();
 
             // A later Initialize without on-access scanning must not shut it down again.
             TestSdk.Initialize();
