@@ -466,15 +466,11 @@ namespace Dalrotia.SavapiNET
 
       internal virtual void SavapiSetString(Options option, string value)
       {
-         Status result;
-
          try
          {
             scanner.Lock();
-            result = NativeMethods.SAVAPI_set(scanner.GetSavapiInstance(), option, value);
             // Only successful sets are recorded for replay, under the lock that Reload runs under.
-            Savapi.CheckResult(result);
-            SaveAsModifiedOption(option, value);
+            SavapiSetStringNoLock(option, value);
          }
          finally
          {
