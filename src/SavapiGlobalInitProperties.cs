@@ -12,7 +12,7 @@ namespace Dalrotia.SavapiNET
         private uint apiMinorVersion = 3;
         private string engineDirectoryPath = Savapi.SavapiSdkBinPath;
         private string vdfsDirectoryPath = Savapi.SavapiSdkBinPath;
-        private string avllDirectoryPath = Savapi.SavapiSdkBinPath;
+        private string avDllDirectoryPath = Savapi.SavapiSdkBinPath;
         private string keyFile = Path.Combine(Savapi.SavapiSdkBinPath,"TORVEZA.KEY");
         public uint ProductId { get; set; }
 
@@ -48,8 +48,8 @@ namespace Dalrotia.SavapiNET
 
         public string AvDllDirectoryPath
         {
-            get { return avllDirectoryPath; }
-            set { avllDirectoryPath = value; }
+            get { return avDllDirectoryPath; }
+            set { avDllDirectoryPath = value; }
         }
 
         /// <summary>
