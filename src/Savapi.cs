@@ -104,9 +104,8 @@ namespace Dalrotia.SavapiNET
 
                 CheckResult(NativeMethods.SAVAPI_get_version(ref savapi_Version));
 
-                Version version=new Version((int) savapi_Version.major, (int) savapi_Version.minor, (int) savapi_Version.build_major,
+                return new Version((int) savapi_Version.major, (int) savapi_Version.minor, (int) savapi_Version.build_major,
                     (int) savapi_Version.build_minor);
-                return version;
             }
         }
 
@@ -325,9 +324,7 @@ namespace Dalrotia.SavapiNET
                 KeyFileName = globalInitProps.KeyFileName
             };
 
-            var result = NativeMethods.SAVAPI_reload_engine_ex(ref reloadEngineGlobalProps);
-
-            return result;
+            return NativeMethods.SAVAPI_reload_engine_ex(ref reloadEngineGlobalProps);
         }
 
         /// <summary>
